@@ -39,6 +39,7 @@ namespace DiscoSpecialResults
                 //  create thread for  check if window has been created and send posted message by request repaint
                 Thread repaint = new Thread(RunInThread);
                 m_checkRepaintThread = repaint;
+                m_threadRunning = true;
                 repaint.Start();
 
                 m_bInitialized = true;
@@ -316,8 +317,6 @@ namespace DiscoSpecialResults
         // thread loop, it wait with sleep for post message m_checkRepaintThread
         internal unsafe void RunInThread()
         {
-            m_threadRunning = true;
-
             do
             {
                 NativeMethods.Sleep(m_sleep);
@@ -444,5 +443,38 @@ namespace DiscoSpecialResults
         [DllImport("user32.dll")]
         [return: MarshalAs(UnmanagedType.Bool)]
         internal static extern bool PostMessageW(IntPtr hWnd, uint msg, UIntPtr wParam, IntPtr lParam);
+
+        internal delegate IntPtr WndProc(IntPtr hWnd, uint msg, UIntPtr wParam, IntPtr lParam);
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        internal struct WNDCLASS
+        {
+            public uint style;
+            public WndProc lpfnWndProc;
+            public int cbClsExtra, cbWndExtra;
+            public IntPtr hInstance, hIcon, hCursor, hbrBackground;
+            public string lpszMenuName, lpszClassName;
+        }
+
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        internal static extern uint RegisterWindowMessageW(string name);
+
+        [DllImport("user32.dll")]
+        internal static extern ushort RegisterClassW(ref WNDCLASS wc);
+
+        [DllImport("user32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        internal static extern bool UnregisterClassW(IntPtr atom, IntPtr hInstance);
+
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        internal static extern IntPtr CreateWindowExW(uint exStyle, IntPtr atom, string windowName, uint style,
+            int x, int y, int width, int height, IntPtr parent, IntPtr menu, IntPtr hInstance, IntPtr param);
+
+        [DllImport("user32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        internal static extern bool DestroyWindow(IntPtr hWnd);
+
+        [DllImport("user32.dll")]
+        internal static extern IntPtr DefWindowProcW(IntPtr hWnd, uint msg, UIntPtr wParam, IntPtr lParam);
     }
 }
