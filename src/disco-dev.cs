@@ -95,6 +95,8 @@ namespace DiscoSpecialResults
                     var rect = m_activeScene.ViewRect;
                     if (m_sizeX != rect.Width || m_sizeY != rect.Height)
                         m_resize = true;
+                    if (m_resize)
+                        Resize();
 
                     // reimplementation RenderingManager::DrawScene
                     if (m_composer.UseDrawComposite ||
