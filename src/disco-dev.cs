@@ -199,10 +199,10 @@ namespace DiscoSpecialResults
         internal bool m_traceDelay;
 
         // thread running request repaint scene, if it is false exit the thread loop
-        internal bool m_threadRunning;
+        internal volatile bool m_threadRunning;
 
         // need repaint, set by request repaint callback
-        internal bool m_askRepaint;
+        internal volatile bool m_askRepaint;
         internal uint m_askRepaintCnt;
 
         internal bool m_painting;
