@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 using System.Resources;
 using System.Runtime.InteropServices;
-using Custom;
 using System.Windows.Forms;
 using System.Runtime.ExceptionServices;
 

@@ -44,12 +44,6 @@ namespace Ogl
     public struct CNativeDevice { }
 }
 
-namespace Custom
-{
-    // the host's namespace that Manager.cs imports; nothing is used from it
-    internal static class Unused { }
-}
-
 namespace SpaceClaim.UserInterface
 {
     public interface ISpecialResultsProxy : IDisposable
