@@ -37,10 +37,9 @@ namespace DiscoSpecialResults
                 InitDispatcher();
 
                 //  create thread for  check if window has been created and send posted message by request repaint
-                Thread repaint = new Thread(RunInThread);
-                m_checkRepaintThread = repaint;
+                m_checkRepaintThread = new Thread(RunInThread);
                 m_threadRunning = true;
-                repaint.Start();
+                m_checkRepaintThread.Start();
 
                 m_bInitialized = true;
             }
@@ -345,8 +344,7 @@ namespace DiscoSpecialResults
             // full update to repaint scene
             m_askRepaintCnt++;
 
-            var scene = m_activeScene;
-            if (scene != null && !scene.IsDisposed && !m_activeScene.TestingPerformance)
+            if (m_activeScene != null && !m_activeScene.IsDisposed && !m_activeScene.TestingPerformance)
                 m_activeScene.UpdateScene(UpdateSceneType.RepaintOnly, false, false);
 
 #if TRACE
@@ -364,8 +362,7 @@ namespace DiscoSpecialResults
             if (m_threadRunning)
             {
                 m_threadRunning = false;
-                Thread t = m_checkRepaintThread;
-                t.Join();
+                m_checkRepaintThread.Join();
                 m_checkRepaintThread = null;
             }
         }
