@@ -242,7 +242,7 @@ namespace DiscoSpecialResults
 
 
         //    // update all view values
-        internal unsafe void UpdateCamera()
+        internal void UpdateCamera()
         {
             Transform4 vc = m_activeScene.TransformView;
             Transform4 pj = m_activeScene.TransformProj;
@@ -316,7 +316,7 @@ namespace DiscoSpecialResults
         }
 
         // thread loop, it wait with sleep for post message m_checkRepaintThread
-        internal unsafe void RunInThread()
+        internal void RunInThread()
         {
             do
             {
@@ -405,8 +405,8 @@ namespace DiscoSpecialResults
 
         // message in dispatcher for async request repaint
         internal static ushort m_atom;
-        internal unsafe static IntPtr m_hWnd;
-        internal unsafe static IntPtr m_moduleHandle;
+        internal static IntPtr m_hWnd;
+        internal static IntPtr m_moduleHandle;
         internal static uint WM_REPAINT_SCENE;
 
         // to work with 4.1 code when dispose was called
