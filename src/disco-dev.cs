@@ -241,7 +241,7 @@ namespace DiscoSpecialResults
         }
 
 
-        //    // update all view values
+        // update all view values
         internal void UpdateCamera()
         {
             Transform4 vc = m_activeScene.TransformView;
@@ -338,7 +338,7 @@ namespace DiscoSpecialResults
             } while (m_threadRunning);
         }
 
-        // is called by CDispatcher::WndProc when window  receive message WM_REPAINT_SCENE
+        // is called by WndProc when the dispatcher window receives WM_REPAINT_SCENE
         internal long OnRepaintScene()
         {
             // full update to repaint scene
