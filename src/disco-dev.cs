@@ -248,13 +248,13 @@ namespace DiscoSpecialResults
             Transform4 pj = m_activeScene.TransformProj;
 
             //	position in model coordinates
-            double a = vc.A31;
-            double b = vc.A30;
-            double c = vc.A32;
+            double ty = vc.A31;
+            double tx = vc.A30;
+            double tz = vc.A32;
             double d = vc.A33;
-            var x = -(float)((vc.A00 * b + vc.A01 * a + vc.A02 * c) / d * d);
-            var y = -(float)((vc.A10 * b + vc.A11 * a + vc.A12 * c) / d * d);
-            var z = -(float)((vc.A20 * b + vc.A21 * a + vc.A22 * c) / d * d);
+            var x = -(float)((vc.A00 * tx + vc.A01 * ty + vc.A02 * tz) / d * d);
+            var y = -(float)((vc.A10 * tx + vc.A11 * ty + vc.A12 * tz) / d * d);
+            var z = -(float)((vc.A20 * tx + vc.A21 * ty + vc.A22 * tz) / d * d);
             m_composer.SetCameraPosition(x, y, z);
 
             // view to projection transformation matrix, scale is 1 / d
